@@ -37,7 +37,8 @@ namespace AnalyzerDevice
                     new Thread(() => Handle(client)) { IsBackground = true }.Start();
                 }
             }
-            catch (Exception ex) when (ex is SocketException || ex is ObjectDisposedException)
+            // The listener was stopped, or was stopped before the first accept.
+            catch (Exception ex) when (ex is SocketException || ex is InvalidOperationException)
             {
             }
         }
