@@ -72,9 +72,10 @@ namespace Profibus_Analyzer_Protocol_Wrapper
             if (local == null)
                 return Fail("Adapter " + adapters[index].Name + " has no IPv4 address");
 
-            TcpClient link = new TcpClient(new IPEndPoint(local, 0));
+            TcpClient link = new TcpClient(AddressFamily.InterNetwork);
             try
             {
+                link.Client.Bind(new IPEndPoint(local, 0));
                 link.Connect((IPEndPoint)man_link.Client.RemoteEndPoint);
             }
             catch (SocketException ex)
