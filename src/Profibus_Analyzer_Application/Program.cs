@@ -304,17 +304,16 @@ namespace Profibus_Analyzer_Application
                     break;
             }
 
-            // Repeats until the device accepts the chosen index. Convert.ToInt32 throws
-            // FormatException on non-numeric input, and returns 0 on null, which happens at end of
-            // input.
+            // Repeats until the device accepts the chosen index; a non-numeric choice is asked for
+            // again. A null line, which happens at end of input, counts as 0.
             do
             {
                 Console.WriteLine("Select adapter number: ");
                 NIndex = Console.ReadLine();
 
-                int NIndex_conv = Convert.ToInt32(NIndex);
+                int NIndex_conv = 0;
 
-                ret = e.Set_adapter(NIndex_conv);
+                ret = (NIndex == null || int.TryParse(NIndex, out NIndex_conv)) && e.Set_adapter(NIndex_conv);
             } while (!ret);
 
             Console.WriteLine("");
@@ -474,8 +473,9 @@ namespace Profibus_Analyzer_Application
 
         /// <summary>
         /// Runs the whole sequence once: init, adapter choice, start DP1 and DP2, data test on
-        /// those two channels, stop, diagnostics, deinit. Results of the steps after init are not
-        /// checked, so later steps run even if an earlier one fails.
+        /// those two channels, stop, diagnostics, deinit. The data test runs only once an adapter is
+        /// chosen; the results of the other steps after init are not checked, so later steps run
+        /// even if an earlier one fails.
         /// </summary>
         static void Main(string[] args)
         {
@@ -494,10 +494,11 @@ namespace Profibus_Analyzer_Application
 
             else
             {
-                pa_configure(PAObj, true);
+                ret = pa_configure(PAObj, true);
                 pa_start_channel(PAObj, pa_channel_wrapper_t.PA_CHANNEL_DP1, true);
                 pa_start_channel(PAObj, pa_channel_wrapper_t.PA_CHANNEL_DP2, true);
-                pa_data_test(PAObj, true, true, false);
+                if (ret)
+                    pa_data_test(PAObj, true, true, false);
                 pa_stop_channel(PAObj, pa_channel_wrapper_t.PA_CHANNEL_DP1, true);
                 pa_stop_channel(PAObj, pa_channel_wrapper_t.PA_CHANNEL_DP2, true);
                 pa_traces(PAObj);

@@ -82,9 +82,9 @@ namespace Profibus_Analyzer.Tests
         {
             string output;
             using (Start_device())
-                output = Run_main("99\n0\n");
+                output = Run_main("x\n99\n0\n");
 
-            Assert.Equal(2, Regex.Matches(output, "Select adapter number: ").Count);
+            Assert.Equal(3, Regex.Matches(output, "Select adapter number: ").Count);
             Assert.Contains("Data from DP1 channel... ok!", output);
         }
 
