@@ -57,7 +57,7 @@ namespace Profibus_Analyzer_Application
                     // and round, so 16 KiB is the largest frame it can hold.
                     e.Get_channel_data(pa_channel_wrapper_t.PA_CHANNEL_DP1, ref Data[0], ref element_num);
 
-                    check_data(pa_channel_wrapper_t.PA_CHANNEL_DP1, (int)element_num, (byte[])Data);
+                    check_data(pa_channel_wrapper_t.PA_CHANNEL_DP1, element_num, Data);
                 }
 
                 if (dp_2_on)
@@ -71,7 +71,7 @@ namespace Profibus_Analyzer_Application
                     while (!(e.Channel_data_available(pa_channel_wrapper_t.PA_CHANNEL_DP2)));
                     e.Get_channel_data(pa_channel_wrapper_t.PA_CHANNEL_DP2, ref Data[0], ref element_num);
 
-                    check_data(pa_channel_wrapper_t.PA_CHANNEL_DP2, (int)element_num, (byte[])Data);
+                    check_data(pa_channel_wrapper_t.PA_CHANNEL_DP2, element_num, Data);
                 }
 
                 if (pa_on)
@@ -85,7 +85,7 @@ namespace Profibus_Analyzer_Application
                     while (!(e.Channel_data_available(pa_channel_wrapper_t.PA_CHANNEL_PA)));
                     e.Get_channel_data(pa_channel_wrapper_t.PA_CHANNEL_PA, ref Data[0], ref element_num);
 
-                    check_data(pa_channel_wrapper_t.PA_CHANNEL_PA, (int)element_num, (byte[])Data);
+                    check_data(pa_channel_wrapper_t.PA_CHANNEL_PA, element_num, Data);
                 }
             }
 
@@ -136,7 +136,7 @@ namespace Profibus_Analyzer_Application
             int i;
             int ci = (int)chan;
 
-            Console.WriteLine("Size-> " + (int)print_len + "B!");
+            Console.WriteLine("Size-> " + print_len + "B!");
             // Running total per channel, kept as ulong so long runs cannot overflow; it is reset
             // only in pa_data_test.
             bytes_received[ci] = bytes_received[ci] + (ulong)print_len;
@@ -159,7 +159,7 @@ namespace Profibus_Analyzer_Application
                     {
                         Console.WriteLine("Check -> ERROR - first element does not follow the previous frame");
                         Console.WriteLine("Expected -> " + 0);
-                        Console.WriteLine("Was -> " + (int)print_buf[0]);
+                        Console.WriteLine("Was -> " + print_buf[0]);
                         test_result[ci] = false;
                     }
                 }
@@ -169,7 +169,7 @@ namespace Profibus_Analyzer_Application
                     {
                         Console.WriteLine("Check -> ERROR - first element does not follow the previous frame");
                         Console.WriteLine("Expected -> " + (prev_val[ci] + 1));
-                        Console.WriteLine("Was -> " + (int)print_buf[0]);
+                        Console.WriteLine("Was -> " + print_buf[0]);
                         test_result[ci] = false;
                     }
                 }
@@ -188,7 +188,7 @@ namespace Profibus_Analyzer_Application
                         test_result[ci] = false;
                         Console.WriteLine("Check -> ERROR at index " + i);
                         Console.WriteLine("Expected -> " + 0);
-                        Console.WriteLine("Was -> " + (int)print_buf[i + 1]);
+                        Console.WriteLine("Was -> " + print_buf[i + 1]);
                         break;
                     }
                 }
@@ -200,7 +200,7 @@ namespace Profibus_Analyzer_Application
                         test_result[ci] = false;
                         Console.WriteLine("Check -> ERROR at index " + i);
                         Console.WriteLine("Expected -> " + (print_buf[i] + 1));
-                        Console.WriteLine("Was -> " + (int)print_buf[i + 1]);
+                        Console.WriteLine("Was -> " + print_buf[i + 1]);
                         break;
                     }
                 }
