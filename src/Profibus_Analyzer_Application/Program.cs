@@ -129,17 +129,15 @@ namespace Profibus_Analyzer_Application
         /// </summary>
         static void check_data(pa_channel_wrapper_t chan, int len, byte[] buf)
         {
-            int print_len = (int)len;
-            byte[] print_buf = (byte[])buf;
             bool test_fail = false;
 
             int i;
             int ci = (int)chan;
 
-            Console.WriteLine("Size-> " + print_len + "B!");
+            Console.WriteLine("Size-> " + len + "B!");
             // Running total per channel, kept as ulong so long runs cannot overflow; it is reset
             // only in pa_data_test.
-            bytes_received[ci] = bytes_received[ci] + (ulong)print_len;
+            bytes_received[ci] = bytes_received[ci] + (ulong)len;
 
             // The first frame on a channel has no predecessor, so only its internal sequence is
             // checked and the cross-frame check begins with the second frame.
@@ -155,21 +153,21 @@ namespace Profibus_Analyzer_Application
                 // reaches 256 rather than wrapping.
                 if (prev_val[ci] + 1 == 256)
                 {
-                    if (print_buf[0] != 0)
+                    if (buf[0] != 0)
                     {
                         Console.WriteLine("Check -> ERROR - first element does not follow the previous frame");
                         Console.WriteLine("Expected -> " + 0);
-                        Console.WriteLine("Was -> " + print_buf[0]);
+                        Console.WriteLine("Was -> " + buf[0]);
                         test_result[ci] = false;
                     }
                 }
                 else
                 {
-                    if (prev_val[ci] + 1 != print_buf[0])
+                    if (prev_val[ci] + 1 != buf[0])
                     {
                         Console.WriteLine("Check -> ERROR - first element does not follow the previous frame");
                         Console.WriteLine("Expected -> " + (prev_val[ci] + 1));
-                        Console.WriteLine("Was -> " + print_buf[0]);
+                        Console.WriteLine("Was -> " + buf[0]);
                         test_result[ci] = false;
                     }
                 }
@@ -178,29 +176,29 @@ namespace Profibus_Analyzer_Application
             // Stops one short of the end because each step compares byte i with byte i + 1; only
             // the first break in the sequence is reported, after which the rest of the frame is
             // skipped.
-            for (i = 0; i < print_len - 1; i++)
+            for (i = 0; i < len - 1; i++)
             {
-                if (print_buf[i] == 255)
+                if (buf[i] == 255)
                 {
-                    if (print_buf[i + 1] != 0)
+                    if (buf[i + 1] != 0)
                     {
                         test_fail = true;
                         test_result[ci] = false;
                         Console.WriteLine("Check -> ERROR at index " + i);
                         Console.WriteLine("Expected -> " + 0);
-                        Console.WriteLine("Was -> " + print_buf[i + 1]);
+                        Console.WriteLine("Was -> " + buf[i + 1]);
                         break;
                     }
                 }
                 else
                 {
-                    if (print_buf[i] + 1 != print_buf[i + 1])
+                    if (buf[i] + 1 != buf[i + 1])
                     {
                         test_fail = true;
                         test_result[ci] = false;
                         Console.WriteLine("Check -> ERROR at index " + i);
-                        Console.WriteLine("Expected -> " + (print_buf[i] + 1));
-                        Console.WriteLine("Was -> " + print_buf[i + 1]);
+                        Console.WriteLine("Expected -> " + (buf[i] + 1));
+                        Console.WriteLine("Was -> " + buf[i + 1]);
                         break;
                     }
                 }
@@ -208,14 +206,14 @@ namespace Profibus_Analyzer_Application
 
             // Remembers the last byte of this frame so the next call can check that the new frame
             // continues the sequence; with a length of zero this index is -1 and throws.
-            prev_val[ci] = print_buf[print_len - 1];
+            prev_val[ci] = buf[len - 1];
 
             if (!test_fail)
                 Console.WriteLine("Check -> OK");
 
-            // This assigns a new zeroed array to the local only; the caller's buffer keeps its
+            // This assigns a new zeroed array to the parameter only; the caller's buffer keeps its
             // contents.
-            print_buf = Enumerable.Repeat((byte)0, print_len).ToArray();
+            buf = Enumerable.Repeat((byte)0, len).ToArray();
         }
 
 
